@@ -61,7 +61,7 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
         /// <summary>
         /// Raised when the Registration event is completed.
         /// </summary>
-        private event EventHandler<SARegistrationCompletedEventArgs> SARegistrationComplete;
+        public event EventHandler<SARegistrationCompletedEventArgs> SARegistrationComplete;
 
         /// <summary>
         /// Cancellation token used to cancel device registration.
@@ -151,6 +151,17 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
         public void OnStartPlugin()
         {
             Log.Info("Plugin Stared.");
+        }
+
+        /// <summary>
+        /// Called when all plug-ins of the agent have started.
+        /// </summary>
+        public void OnStartupComplete()
+        {
+            CreateSqliteDb();
+            _restAdapter = (IRestAdapter)Agent.FindPluginByType(typeof(IRestAdapter));
+            Log.Trace($"{nameof(OnStartupComplete)}: Scheduling the first fetch of the Registration Id.");
+            ScheduleGetTenantFromSAWorkUnit(0);
         }
         
         /// <summary>

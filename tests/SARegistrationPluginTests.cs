@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using SQLite;
+using Torritix.Client.Framework.Common;
+using Torritix.Client.Framework.Common.Annotations;
+using Torritix.Client.Framework.Common.PluginConditions;
+using Torritix.Client.Framework.Host;
+using Torritix.Client.Framework.Interfaces;
+using Torritix.Remediation.Agent.Common.RestProvider.RestAdapterInterfaces;
+using Torritix.Remediation.Agent.Plugin.SARegistration;
+using Torritix.Remediation.Agent.Plugin.SARegistration.RestDataModel;
+using Torritix.SupportAssist.Client.Plugin.ProxyApi;
+using Torritix.SupportAssist.Client.Plugin.ProxyApi.Contracts;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The plugin's jobs, run on the agent stand-in as the agent joins them.
+    /// </summary>
+    public class SARegistrationPluginTests : IDisposable
+    {
+        private readonly string DataFolder = Path.Combine(Path.GetTempPath(), "sareg-tests-" + Guid.NewGuid().ToString("N"));
+
+        private string CachePath => Path.Combine(DataFolder, "SARegistration", "saregistration_cache.sqlite");
+
+        public void Dispose()
+        {
+            if (Directory.Exists(DataFolder))
+            {
+                Directory.Delete(DataFolder, true);
+            }
+        }
+
+        [Fact]
+        public void GetAgentPluginInfo_IdentifiesThePlugin()
+        {
+            AgentPluginInfo info = new SARegistrationPlugin(new AgentHost(DataFolder, "1.0")).GetAgentPluginInfo();
+
+            Assert.Equal(new Guid("{B87261EB-19AB-44FD-9F0A-0FCEDA86EC5F}"), info.PluginGuid);
+            Assert.Equal("SA Registration Plugin", info.PluginName);
+            Assert.Equal("1.0", info.PluginVersion);
+            Assert.False(string.IsNullOrEmpty(info.PluginDescription));
+        }
+
+        [Fact]
+        public void Startup_FetchesTheRegistrationId_CachesItAndAnnouncesIt()
+        {
+            AgentHost agent = new AgentHost(DataFolder, "2.5");
+            RestAdapterPlugin restAdapter = new RestAdapterPlugin();
+            agent.AddPlugin(restAdapter);
+            agent.AddPlugin(new SupportAssistProxyPlugin("KEY-1"));
+            SARegistrationPlugin plugin = new SARegistrationPlugin(agent);
+
+            SARegistrationCompletedEventArgs completed = StartAndAwaitRegistration(plugin);
+            plugin.OnStopPlugin();
+
+            Assert.Equal("KEY-1", completed.InstallationKey);
+            Assert.Same(restAdapter, completed.RestAdapter);
+            AssertCache(new[] { "KEY-1" }, new[] { "2.5" });
+        }
+
+        public static TheoryData<string, IFrameworkPlugin> ProxiesWithoutAnId => new TheoryData<string, IFrameworkPlugin>
+        {
+            { "no proxy plugin", null },
+            { "error condition", new SupportAssistProxyPlugin("KEY-1", new PluginErrorCondition()) },
+            { "not running", new SupportAssistProxyPlugin("KEY-1", new PluginCondition()) },
+            { "empty id", new SupportAssistProxyPlugin("") },
+            { "proxy throws", new AnsweringProxyPlugin(() => throw new InvalidOperationException("SupportAssist is down")) },
+        };
+
+        [Theory]
+        [MemberData(nameof(ProxiesWithoutAnId))]
+        public void Fetch_HandsNoResultOn_WhenSupportAssistGivesNoId(string reason, IFrameworkPlugin proxy)
+        {
+            AgentHost agent = new AgentHost(DataFolder, "1.0");
+            if (proxy != null)
+            {
+                agent.AddPlugin(proxy);
+            }
+            List<string> results = new List<string>();
+            GetTenantFromSAWorkUnit workUnit = new GetTenantFromSAWorkUnit(agent.CreateLogger("TEST", GetType()), agent, CancellationToken.None, results.Add);
+
+            Assert.False(workUnit.PerformProcessing(), reason);
+            Assert.Empty(results);
+        }
+
+        /// <summary>
+        /// Starts the plugin as the agent does and waits for its registration event.
+        /// </summary>
+        private static SARegistrationCompletedEventArgs StartAndAwaitRegistration(SARegistrationPlugin plugin)
+        {
+            SARegistrationCompletedEventArgs completed = null;
+            using (ManualResetEventSlim raised = new ManualResetEventSlim())
+            {
+                plugin.SARegistrationComplete += (sender, args) =>
+                {
+                    completed = args;
+                    raised.Set();
+                };
+                plugin.OnStartPlugin();
+                plugin.OnStartupComplete();
+                Assert.True(raised.Wait(TimeSpan.FromSeconds(10)), "registration was not announced");
+            }
+            return completed;
+        }
+
+        /// <summary>
+        /// Asserts the install keys and product versions stored in the cache file.
+        /// </summary>
+        private void AssertCache(string[] installKeys, string[] productVersions)
+        {
+            using (SQLiteConnection connection = new SQLiteConnection(CachePath))
+            {
+                Assert.Equal(installKeys, connection.Table<SARegistrationInstallKeyDBO>().Select(row => row.SAInstallKey));
+                Assert.Equal(productVersions, connection.Table<SARegistrationProductVersionDBO>().Select(row => row.CurrentProductVersion));
+            }
+        }
+
+        /// <summary>
+        /// The REST adapter that the agent hands in.
+        /// </summary>
+        private sealed class RestAdapterPlugin : IFrameworkPlugin, IRestAdapter
+        {
+        }
+
+        /// <summary>
+        /// A running SupportAssist proxy whose answer the test gives.
+        /// </summary>
+        [Plugin("{e94e0a47-afd9-411a-b95b-7e3c7e42dabb}", "Test SupportAssist Client Proxy")]
+        private sealed class AnsweringProxyPlugin : IFrameworkPlugin, IClientProxyApi, IFrameworkPluginConditionNotification
+        {
+            private readonly Func<string> Answer;
+
+            public AnsweringProxyPlugin(Func<string> answer)
+            {
+                Answer = answer;
+            }
+
+            public Task<PluginCondition> CurrentConditionAsync() => Task.FromResult<PluginCondition>(new PluginRunningCondition());
+
+            public Task<string> GetTenantIdAsync() => Task.FromResult(Answer());
+        }
+    }
+}
