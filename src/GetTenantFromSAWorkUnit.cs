@@ -84,6 +84,8 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
                 // into an empty string, so only cancellation or faults outside its try reach the
                 // catches below.
                 res = FetchSARegistrationIDAsync().GetAwaiter().GetResult();
+                // A stop while SupportAssist answered hands no result on.
+                CancelProcessingToken.ThrowIfCancellationRequested();
                 // An empty or whitespace id means SupportAssist could not supply one; returning
                 // false skips post-processing so the cached id is left untouched.
                 if (string.IsNullOrWhiteSpace(res))

@@ -169,6 +169,8 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
         /// </summary>
         public void OnStopPlugin()
         {
+            // Disarms the fetch timer so that no fetch is queued after stop.
+            GetTenantFromSAWorkUnitGenerator.Dispose();
             if (TokenSource != null)
             {
                 // Cancels any queued or running fetch, whose PerformProcessing rethrows on this
@@ -285,7 +287,8 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
                 Log.Warning($"{nameof(ProcessGetTenantFromSAResult)}: Registration Id is empty.");
                 return;
             }
-            // Compares against the in-memory cached key field rather than reading the database.
+            // Compares against the key stored in the cache database.
+            _cachedInstallationKey = LoadInstallationKeyFromCache();
             RegistrationIdCheck(registrationId, _cachedInstallationKey, _restAdapter);
         }
 
@@ -385,8 +388,6 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
                     {
                         Log.Warning($"{nameof(RegistrationIdCheck)}: Unable to update or insert product version in the database.");
                     }
-                    // The flag is never cleared here, so once set every later check announces
-                    // registration again.
                     _registrationUpdateIsNeeded = true;
                 }
 
@@ -403,6 +404,9 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
                         RestAdapter = restAdapter
                     };
                     NotifySARegistrationComplete(args);
+                    // Cleared only once announced, so a subscriber that throws leaves it set for
+                    // the next check.
+                    _registrationUpdateIsNeeded = false;
                 }
             }
             catch (Exception e)
@@ -468,9 +472,7 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
         /// <param name="args">SA registration event arguments</param>
         private void NotifySARegistrationComplete(SARegistrationCompletedEventArgs args)
         {
-            // Throws if no handler is subscribed or after OnStopPlugin cleared it; the caller's
-            // catch logs that as a failed check.
-            SARegistrationComplete.Invoke(this, args);
+            SARegistrationComplete?.Invoke(this, args);
             Log.Trace($"{nameof(NotifySARegistrationComplete)}: SA Registration Complete event Invoked");
         }
 

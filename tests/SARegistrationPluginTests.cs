@@ -10,6 +10,7 @@ using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Common.PluginConditions;
 using Torritix.Client.Framework.Host;
 using Torritix.Client.Framework.Interfaces;
+using Torritix.Remediation.Agent.Common.Interfaces;
 using Torritix.Remediation.Agent.Common.RestProvider.RestAdapterInterfaces;
 using Torritix.Remediation.Agent.Plugin.SARegistration;
 using Torritix.Remediation.Agent.Plugin.SARegistration.RestDataModel;
@@ -64,6 +65,86 @@ namespace Tests
             AssertCache(new[] { "KEY-1" }, new[] { "2.5" });
         }
 
+        [Fact]
+        public void Fetch_StoresAChangedId_ResetsThePlugins_AndAnnouncesOnlyWhatChanged()
+        {
+            AgentHost agent = new AgentHost(DataFolder, "1.0");
+            string answer = "KEY-1";
+            SemaphoreSlim asked = new SemaphoreSlim(0);
+            agent.AddPlugin(new AnsweringProxyPlugin(() =>
+            {
+                asked.Release();
+                return answer;
+            }));
+            WatchingPlugin watcher = new WatchingPlugin();
+            agent.AddPlugin(watcher);
+            SARegistrationPlugin plugin = new SARegistrationPlugin(agent);
+            // The work units run one at a time in order, so once SupportAssist is asked again the
+            // fetch before has ended.
+            void Fetch(string id)
+            {
+                answer = id;
+                plugin.ScheduleGetTenantFromSAWorkUnit(0);
+                Assert.True(asked.Wait(TimeSpan.FromSeconds(10)), "SupportAssist was not asked");
+            }
+            plugin.OnStartPlugin();
+            plugin.OnStartupComplete();
+            Assert.True(asked.Wait(TimeSpan.FromSeconds(10)), "SupportAssist was not asked");
+            Fetch("");
+            List<string> announced = new List<string>();
+            plugin.SARegistrationComplete += (sender, args) => announced.Add(args.InstallationKey);
+
+            Fetch("KEY-1");
+            Fetch("KEY-2");
+            Fetch("KEY-2");
+            Fetch("");
+            plugin.OnStopPlugin();
+
+            Assert.Equal(new[] { "KEY-2" }, announced);
+            Assert.Equal(1, watcher.Reinitialized);
+            Assert.Equal(2, watcher.ProxyDetailsFetched);
+            AssertCache(new[] { "KEY-2" }, new[] { "1.0" });
+        }
+
+        [Fact]
+        public void ReinitializeDatabase_EmptiesTheCache_OnceItIsOpen()
+        {
+            AgentHost agent = new AgentHost(DataFolder, "1.0");
+            agent.AddPlugin(new SupportAssistProxyPlugin("KEY-1"));
+            SARegistrationPlugin plugin = new SARegistrationPlugin(agent);
+            Assert.False(plugin.ReinitializeDatabase());
+
+            StartAndAwaitRegistration(plugin);
+
+            Assert.True(plugin.ReinitializeDatabase());
+            AssertCache(new string[0], new string[0]);
+            plugin.OnStopPlugin();
+        }
+
+        [Fact]
+        public void Startup_RecoversACacheThatIsNoDatabase_FromItsBackup_ElseMakesItAnew()
+        {
+            string backupPath = Path.Combine(DataFolder, "SARegistration", "saregistration_cache_backup.sqlite");
+            Directory.CreateDirectory(Path.GetDirectoryName(backupPath));
+            using (SQLiteConnection backup = new SQLiteConnection(backupPath))
+            {
+                backup.CreateTable<SARegistrationInstallKeyDBO>();
+                backup.CreateTable<SARegistrationProductVersionDBO>();
+                backup.Insert(new SARegistrationInstallKeyDBO { PluginIdentifier = "id", SAInstallKey = "KEY-1" });
+            }
+            foreach (string[] expectedKeys in new[] { new[] { "KEY-1" }, new string[0] })
+            {
+                File.WriteAllText(CachePath, "this is no database");
+                SARegistrationPlugin plugin = new SARegistrationPlugin(new AgentHost(DataFolder, "1.0"));
+
+                plugin.OnStartupComplete();
+
+                AssertCache(expectedKeys, new string[0]);
+                plugin.OnStopPlugin();
+                File.Delete(backupPath);
+            }
+        }
+
         public static TheoryData<string, IFrameworkPlugin> ProxiesWithoutAnId => new TheoryData<string, IFrameworkPlugin>
         {
             { "no proxy plugin", null },
@@ -87,6 +168,25 @@ namespace Tests
 
             Assert.False(workUnit.PerformProcessing(), reason);
             Assert.Empty(results);
+        }
+
+        [Fact]
+        public void Fetch_HandsNoResultOn_WhenCancelledWhileSupportAssistAnswers()
+        {
+            AgentHost agent = new AgentHost(DataFolder, "1.0");
+            using (CancellationTokenSource stop = new CancellationTokenSource())
+            {
+                agent.AddPlugin(new AnsweringProxyPlugin(() =>
+                {
+                    stop.Cancel();
+                    return "KEY-1";
+                }));
+                List<string> results = new List<string>();
+                GetTenantFromSAWorkUnit workUnit = new GetTenantFromSAWorkUnit(agent.CreateLogger("TEST", GetType()), agent, stop.Token, results.Add);
+
+                Assert.ThrowsAny<OperationCanceledException>(() => workUnit.PerformProcessing());
+                Assert.Empty(results);
+            }
         }
 
         /// <summary>
@@ -126,6 +226,24 @@ namespace Tests
         /// </summary>
         private sealed class RestAdapterPlugin : IFrameworkPlugin, IRestAdapter
         {
+        }
+
+        /// <summary>
+        /// A plugin that counts the resets and proxy-detail refreshes asked of it.
+        /// </summary>
+        private sealed class WatchingPlugin : IFrameworkPlugin, INotifyInstallKeyChange, IProvideDeviceInformation
+        {
+            public int Reinitialized;
+
+            public int ProxyDetailsFetched;
+
+            public bool ReinitializeDatabase()
+            {
+                Reinitialized++;
+                return true;
+            }
+
+            public void GetProxyDetailsFromSA() => ProxyDetailsFetched++;
         }
 
         /// <summary>
