@@ -169,8 +169,9 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
         /// </summary>
         public void OnStopPlugin()
         {
-            // Disarms the fetch timer so that no fetch is queued after stop.
-            GetTenantFromSAWorkUnitGenerator.Dispose();
+            // Disarms the fetch timer and waits for a fire in progress, so that no fetch is queued
+            // after stop and none reads the token source once it is disposed.
+            GetTenantFromSAWorkUnitGenerator.DisposeAsync().AsTask().Wait();
             if (TokenSource != null)
             {
                 // Cancels any queued or running fetch, whose PerformProcessing rethrows on this
