@@ -107,6 +107,40 @@ namespace Tests
         }
 
         [Fact]
+        public void Stop_WhileTheFetchTimerFires_LeavesTheFireNoDisposedTokenSource()
+        {
+            AgentHost agent = new AgentHost(DataFolder, "1.0");
+            using (ManualResetEventSlim firing = new ManualResetEventSlim())
+            using (ManualResetEventSlim release = new ManualResetEventSlim())
+            {
+                // The fire enters the context captured when the plugin made its timer, and is
+                // held there before it reads the plugin's token source.
+                AsyncLocal<bool> holdFire = new AsyncLocal<bool>(change =>
+                {
+                    if (change.ThreadContextChanged && change.CurrentValue && !firing.IsSet)
+                    {
+                        firing.Set();
+                        release.Wait();
+                    }
+                });
+                holdFire.Value = true;
+                SARegistrationPlugin plugin = new SARegistrationPlugin(agent);
+                holdFire.Value = false;
+                plugin.ScheduleGetTenantFromSAWorkUnit(0);
+                Assert.True(firing.Wait(TimeSpan.FromSeconds(10)), "the fetch timer did not fire");
+
+                Thread stop = new Thread(plugin.OnStopPlugin);
+                stop.Start();
+                stop.Join(TimeSpan.FromMilliseconds(500));
+                release.Set();
+
+                // A fire that reads a disposed token source throws on its pool thread, which ends
+                // the test run.
+                Assert.True(stop.Join(TimeSpan.FromSeconds(10)), "stop did not end");
+            }
+        }
+
+        [Fact]
         public void ReinitializeDatabase_EmptiesTheCache_OnceItIsOpen()
         {
             AgentHost agent = new AgentHost(DataFolder, "1.0");
