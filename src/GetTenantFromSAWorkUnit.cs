@@ -9,7 +9,7 @@ using Torritix.Client.Framework.Interfaces;
 using Torritix.Remediation.Agent.Common.Exceptions;
 using Torritix.Remediation.Agent.Common.Interfaces;
 using Torritix.Remediation.Agent.Common.Utilities;
-using Torritix_SupportAssist_Client_Plugin_ProxyApi_Contracts = Torritix.SupportAssist.Client.Plugin.ProxyApi.Contracts;
+using Torritix.SupportAssist.Client.Plugin.ProxyApi.Contracts;
 
 namespace Torritix.Remediation.Agent.Plugin.SARegistration
 {
@@ -124,12 +124,12 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
         {
             // Looked up again on every run rather than held, so a SupportAssist plugin that loads
             // late or is replaced is still found.
-            IFrameworkPlugin _saClientPlugin = Agent.FindPluginByGuid(new Guid(SAProxyPluginId));
+            IFrameworkPlugin saClientPlugin = Agent.FindPluginByGuid(new Guid(SAProxyPluginId));
 
-            Torritix_SupportAssist_Client_Plugin_ProxyApi_Contracts.IClientProxyApi _saClientApi = _saClientPlugin as Torritix_SupportAssist_Client_Plugin_ProxyApi_Contracts.IClientProxyApi;
+            IClientProxyApi saClientApi = saClientPlugin as IClientProxyApi;
 
             // Covers both a missing plugin and a plugin that does not expose the proxy API.
-            if (_saClientApi == null)
+            if (saClientApi == null)
             {
                 Log.Error($"{nameof(FetchSARegistrationIDAsync)}: Unable to load SupportAssist Client Api.");
                 return string.Empty;
@@ -139,7 +139,7 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
             {
                 // The plugin must report its condition before it is asked for the id; without that
                 // interface no call is made.
-                if (_saClientApi is IFrameworkPluginConditionNotification pluginConditionNotification)
+                if (saClientApi is IFrameworkPluginConditionNotification pluginConditionNotification)
                 {
                     PluginCondition condition = await pluginConditionNotification.CurrentConditionAsync();
                     switch (condition)
@@ -157,13 +157,13 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
 
                         case PluginRunningCondition _:
                             Log.Info($"{nameof(FetchSARegistrationIDAsync)}: SA Plugin is in a running condition and obtaining Registration ID value from SupportAssist.");
-                            string r = await _saClientApi.GetTenantIdAsync();
+                            string registrationId = await saClientApi.GetTenantIdAsync();
                             // An empty id is reported the same as a failure so the caller treats
                             // it as no result; whitespace is filtered later by the caller.
-                            if (!string.IsNullOrEmpty(r))
+                            if (!string.IsNullOrEmpty(registrationId))
                             {
-                                Log.Trace($"{nameof(FetchSARegistrationIDAsync)}: SA GetTenantIdAsync returned {r}.");
-                                return r;
+                                Log.Trace($"{nameof(FetchSARegistrationIDAsync)}: SA GetTenantIdAsync returned {registrationId}.");
+                                return registrationId;
                             }
                             Log.Error($"{nameof(FetchSARegistrationIDAsync)}: SA GetTenantIdAsync returned an invalid value.");
                             return string.Empty;
@@ -171,7 +171,7 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
                 }
                 else
                 {
-                    Log.Error($"{nameof(FetchSARegistrationIDAsync)}: Failed to cast {_saClientApi.GetType().FullName} to {nameof(IFrameworkPluginConditionNotification)}");
+                    Log.Error($"{nameof(FetchSARegistrationIDAsync)}: Failed to cast {saClientApi.GetType().FullName} to {nameof(IFrameworkPluginConditionNotification)}");
                     return string.Empty;
                 }
 
