@@ -368,7 +368,7 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
             try
             {
                 // Check for product version change
-                var productVersion = "{B87261EB-19AB-44FD-9F0A-0FCEDA86EC5F}" + Common.Resources.ProductVersionIdentifier;
+                var pluginId = "{B87261EB-19AB-44FD-9F0A-0FCEDA86EC5F}" + Common.Resources.ProductVersionIdentifier;
                 string cachedProductVersion = LoadProductVersionFromCache();
                 string currentProductVersion = Agent.ProductVersion;
                 // An empty cached version, as after a reset or a new database, always counts as a
@@ -378,7 +378,7 @@ namespace Torritix.Remediation.Agent.Plugin.SARegistration
                     Log.Trace($"{nameof(OnStartPlugin)}: Product version has changed - updating device registration with Product Version {currentProductVersion}");
                     SARegistrationProductVersionDBO data = new SARegistrationProductVersionDBO()
                     {
-                        PluginIdentifier = productVersion,
+                        PluginIdentifier = pluginId,
                         CurrentProductVersion = currentProductVersion
                     };
                     if (_saRegistrationCacheDbMgr.UpdateOrInsert<SARegistrationProductVersionDBO>(data))
