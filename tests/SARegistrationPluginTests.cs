@@ -21,7 +21,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The plugin's jobs, run on the agent stand-in as the agent joins them.
+    /// The plugin, run on the agent stand-in as the agent joins it.
     /// </summary>
     public class SARegistrationPluginTests : IDisposable
     {
